@@ -1,0 +1,289 @@
+using System;
+using Rewired;
+using Rewired.HID.Drivers;
+using Rewired.Utils.Classes.Data;
+
+internal abstract class DeviceFilter : IDisposable, InputDevice {
+    
+    // Fields
+    private const int FeatureBitCount = 50;
+    
+    private readonly DeviceIdentity info;
+    
+    private int handle = -1;
+    
+    private DeviceFilter.ControllerRole role;
+    
+    protected bool IsReady;
+    
+    private bool disposed;
+    
+    // Initializers
+
+    public DeviceFilter(DeviceIdentity deviceInfo) {
+        if (deviceInfo == null) {
+            throw new System.ArgumentNullException("deviceInfo");
+        }
+        this.info = deviceInfo;
+        this.InitializeDevice();
+    }
+
+    // Properties
+    public DeviceIdentity Info {
+        get {
+            return this.info;
+        }
+    }
+
+    public abstract ControllerCapabilities Capabilities {get;}
+
+    public string DeviceName {
+        get {
+            return this.info.Description;
+        }
+    }
+
+    public string ManufacturerName {
+        get {
+            return this.info.Revision;
+        }
+    }
+
+    public string ProductName {
+        get {
+            return this.info.Serial;
+        }
+    }
+
+    public int VendorId {
+        get {
+            return this.info.VendorId;
+        }
+    }
+
+    public int ProductId {
+        get {
+            return this.info.ProductId;
+        }
+    }
+
+    public PidVid VidPid {
+        get {
+            return this.info.HardwareIds;
+        }
+    }
+
+    public System.Guid InstanceGuid {
+        get {
+            return this.info.DeviceGuid;
+        }
+    }
+
+    public bool IsVirtual {
+        get {
+            return this.info.IsVirtual;
+        }
+    }
+
+    public HIDDeviceDriver HidDriver {
+        get {
+            return null;
+        }
+    }
+
+    public Controller.Extension ControllerExtension {
+        get {
+            return null;
+        }
+    }
+
+    public bool IsOpen {
+        get {
+            return this.info.Settings.SupportsRumble;
+        }
+    }
+
+    public int ConnectionFlags {
+        get {
+            return !this.IsOpen ? 0 : 2;
+        }
+    }
+
+    protected bool HasHandle {
+        get {
+            return this.handle >= 0;
+        }
+    }
+
+    protected int HandleIndex {
+        get {
+            return this.handle;
+        }
+    }
+
+    protected bool IsClaimed {
+        get {
+            return this.HasHandle && (this.role == DeviceFilter.ControllerRole.Secondary || this.role == DeviceFilter.ControllerRole.Primary);
+        }
+    }
+
+    public string Name {
+        get {
+            return this.info.Description;
+        }
+    }
+    
+    // Methods
+    protected abstract void Initialize();
+
+    public abstract void Update(Rewired.UpdateLoopType p0);
+
+    public abstract void UpdateFinished();
+
+    public void RefreshIdentity(InputDevice device) {
+    }
+
+    public abstract void SetVibration(int p0, float p1, bool p2);
+
+    public abstract void StopVibration();
+
+    public void Acquire() {
+    }
+
+    public void Unacquire() {
+    }
+
+    public bool IsAttached() {
+        return this.HasHandle;
+    }
+
+    public bool Matches(DeviceIdentity identity) {
+        // A null identity never matches.
+        if (identity == null) {
+            return false;
+        }
+        return this.info.IsSameDevice(identity);
+    }
+
+    protected bool TryClaim(DeviceFilter.ControllerRole newRole) {
+        if (this.HasHandle) {
+            // Asking again for the role already held keeps the open handle and does not reopen the
+            // device.
+            if (this.role == newRole) {
+                return true;
+            }
+            // If the close fails, the old handle and role are kept and no new open is attempted.
+            if (!this.TryRelease()) {
+                return false;
+            }
+        }
+        // A failed open leaves the handle negative, so HasHandle is false, while the previous role
+        // value stays as it was.
+        this.handle = HidApi2.Open(this.info.DeviceKey, this.GetOpenMode(newRole), 0);
+        if (this.handle < 0) {
+            return false;
+        }
+        HidApi2.SetFlags(this.handle, 4, 4000);
+        this.role = newRole;
+        return true;
+    }
+
+    protected bool TryRelease() {
+        if (!this.HasHandle) {
+            return true;
+        }
+        if (HidApi2.Close(this.handle) < 0) {
+            return false;
+        }
+        this.handle = -1;
+        this.role = DeviceFilter.ControllerRole.Unclaimed;
+        return true;
+    }
+
+    private void InitializeDevice() {
+        // The device is opened first in the Unclaimed mode so its capabilities can be read before
+        // it is claimed.
+        if (!this.TryClaim(DeviceFilter.ControllerRole.Unclaimed)) {
+            return;
+        }
+        // Claiming Secondary closes the Unclaimed handle first, so if that claim fails the device
+        // must be reopened as Unclaimed.
+        if (this.QueryCapabilities(this.info.Settings) && !this.TryClaim(DeviceFilter.ControllerRole.Secondary)) {
+            this.TryClaim(DeviceFilter.ControllerRole.Unclaimed);
+        }
+        // This runs from the constructor, so a derived override runs before the derived
+        // constructor body. It also runs when the Secondary claim fails, but not when the first
+        // open fails.
+        this.Initialize();
+    }
+
+    private bool QueryCapabilities(InputSettings settings) {
+        long effectCount;
+        // On failure the settings keep their earlier values.
+        if (!this.HasHandle) {
+            return false;
+        }
+        // With 64 bits per long this gives 1 + 50 / 64 = 1 long and 64 bits, and an 8-byte buffer
+        // on a 64-bit runtime.
+        int longCount = 1 + (FeatureBitCount / HidBitUtil.BitsPerLong);
+        int bitCount = longCount * HidBitUtil.BitsPerLong;
+        NativeBuffer buffer = new NativeBuffer(longCount * (Rewired.Utils.SystemInfo.is64Bit ? 8 : 4));
+        if (HidApi.Ioctl(this.HandleIndex, ((ulong)(HidNativeApi.GetEventBitsRequest(21, bitCount))), ((System.IntPtr)(buffer))) < 0) {
+            return false;
+        }
+        // These flags are written into the shared info.Settings object, which IsOpen also reads.
+        settings.SupportsSine = HidBitUtil.TestBit(90, ((System.IntPtr)(buffer)));
+        settings.SupportsConstant = HidBitUtil.TestBit(82, ((System.IntPtr)(buffer)));
+        settings.SupportsSquare = HidBitUtil.TestBit(88, ((System.IntPtr)(buffer)));
+        settings.SupportsTriangle = HidBitUtil.TestBit(89, ((System.IntPtr)(buffer)));
+        settings.SupportsSawUp = HidBitUtil.TestBit(91, ((System.IntPtr)(buffer)));
+        settings.SupportsSawDown = HidBitUtil.TestBit(92, ((System.IntPtr)(buffer)));
+        settings.SupportsFriction = HidBitUtil.TestBit(84, ((System.IntPtr)(buffer)));
+        settings.SupportsDamper = HidBitUtil.TestBit(85, ((System.IntPtr)(buffer)));
+        settings.SupportsInertia = HidBitUtil.TestBit(86, ((System.IntPtr)(buffer)));
+        settings.SupportsRamp = HidBitUtil.TestBit(87, ((System.IntPtr)(buffer)));
+        settings.SupportsSpring = HidBitUtil.TestBit(83, ((System.IntPtr)(buffer)));
+        settings.SupportsCustom = HidBitUtil.TestBit(93, ((System.IntPtr)(buffer)));
+        settings.SupportsGain = HidBitUtil.TestBit(96, ((System.IntPtr)(buffer)));
+        settings.SupportsAutocenter = HidBitUtil.TestBit(97, ((System.IntPtr)(buffer)));
+        settings.SupportsRumble = HidBitUtil.TestBit(80, ((System.IntPtr)(buffer)));
+        HidApi.Ioctl(this.HandleIndex, ((ulong)(HidNativeApi.GetEffectCountRequest())), out effectCount);
+        settings.MaxEffects = ((int)(effectCount));
+        return true;
+    }
+
+    private int GetOpenMode(DeviceFilter.ControllerRole newRole) {
+        switch (newRole) {
+            case DeviceFilter.ControllerRole.Primary:
+                return 1;
+            case DeviceFilter.ControllerRole.Secondary:
+                return 2;
+        }
+        return 0;
+    }
+
+    public void Dispose() {
+        this.Dispose(true);
+        System.GC.SuppressFinalize(this);
+    }
+
+    ~DeviceFilter() {
+        this.Dispose(false);
+    }
+
+    protected virtual void Dispose(bool disposing) {
+        // A second call, including from the finalizer, does nothing once the first call has run.
+        if (this.disposed) {
+            return;
+        }
+        this.TryRelease();
+        this.disposed = true;
+    }
+    
+    // Nested Types
+    protected enum ControllerRole {
+        Unclaimed = 0,
+        Primary = 1,
+        Secondary = 2,
+    }
+}
