@@ -45,13 +45,13 @@ internal abstract class DeviceFilter : IDisposable, InputDevice {
 
     public string ManufacturerName {
         get {
-            return this.info.Revision;
+            return this.info.Serial;
         }
     }
 
     public string ProductName {
         get {
-            return this.info.Serial;
+            return this.info.Revision;
         }
     }
 
@@ -179,7 +179,7 @@ internal abstract class DeviceFilter : IDisposable, InputDevice {
         }
         // A failed open leaves the handle negative, so HasHandle is false, while the previous role
         // value stays as it was.
-        this.handle = HidApi2.Open(this.info.DeviceKey, this.GetOpenMode(newRole), 0);
+        this.handle = HidApi2.Open(this.info.ProductName, this.GetOpenMode(newRole), 0);
         if (this.handle < 0) {
             return false;
         }

@@ -96,23 +96,23 @@ internal class DeviceIdentity
 
 	public class DeviceNames
 	{
-		public string Title;
+		public string Rel;
 
-		public string Subtitle;
+		public string Snd;
 
-		public string ShortName;
+		public string Sw;
 
-		public string FullName;
+		public string Led;
 
-		public string Locale;
+		public string Msc;
 
-		public string Author;
+		public string Abs;
 
-		public string Version;
+		public string Ev;
 
-		public string License;
+		public string Ff;
 
-		public string Url;
+		public string Key;
 
 		public DeviceNames()
 		{

@@ -195,7 +195,7 @@ class InputDeviceMonitor : IDisposable {
 				var joystick = new JoystickDevice(udevDevice);
 				// Devices that fail to open or validate are disposed at once and never reach the
 				// list.
-				if (!joystick.IsValid) {
+				if (!joystick.IsReady2) {
 					joystick.Dispose();
 					continue;
 				}
@@ -242,7 +242,7 @@ class InputDeviceMonitor : IDisposable {
 			try {
 				ushort vendorId = (ushort)Convert.ToInt32((string)NativeMethods.udev_device_get_sysattr_value(dev, "id/vendor"), 16);
 				ushort productId = (ushort)Convert.ToInt32((string)NativeMethods.udev_device_get_sysattr_value(dev, "id/product"), 16);
-				if (JoystickDevice.IsKnownJoystick(vendorId, productId)) {
+				if (JoystickDevice.IsSupportedDevice(vendorId, productId)) {
 					return true;
 				}
 			} catch {

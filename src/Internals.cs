@@ -1,10 +1,10 @@
 internal abstract class InputKeyBase
 {
-    public readonly int KeyCode;
+    public readonly int Code;
 	protected int rawValue;
 	protected bool wasUpdated;
 
-	public int CurrentValue
+	public int RawValue
 	{
 		get
 		{
@@ -12,7 +12,7 @@ internal abstract class InputKeyBase
 		}
 	}
 
-	public bool HasUpdated
+	public bool HasInput
 	{
 		get
 		{
@@ -22,7 +22,7 @@ internal abstract class InputKeyBase
 
 	public InputKeyBase(int keyCode)
 	{
-        KeyCode = keyCode;
+        Code = keyCode;
     }
 }
 

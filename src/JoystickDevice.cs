@@ -13,11 +13,11 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
         }
     }
     public int AxisCount {
-        get { return this.buttonCount; }
+        get { return this.axisCount; }
     }
 
     public int ButtonCount {
-        get { return this.axisCount; }
+        get { return this.buttonCount; }
     }
 
     public int HatCount {
@@ -407,9 +407,9 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
 
     private void UpdateElements() {
         double time = Rewired.ReInput.realTime;
-        // Axes whose calibration is disabled are not read at all and keep their last state.
+        // Axes that are not absolute are not read here and keep their last state.
         for (int i = 0; i < this.axisCount; i++) {
-            if (!this.axes[i].Calibration.IsEnabled) {
+            if (!this.axes[i].Calibration.IsAbsolute) {
                 continue;
             }
             if (!this.ReadAbsInfo(this.axes[i].Code, this.absInfo)) {
