@@ -1,0 +1,3 @@
+internal enum ControllerCapabilities {
+    Native = 0
+}
