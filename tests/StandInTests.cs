@@ -1,7 +1,9 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Rewired;
 using Xunit;
 
@@ -30,6 +32,26 @@ public class StandInTests {
     private static void Frame(GamepadDevice joystick) {
         joystick.UpdateFinished();
         joystick.Update(UpdateLoopType.Update);
+    }
+
+    private static void ProcessUntilDevicesChanged(InputDeviceMonitor monitor) {
+        bool changed = false;
+        Action handler = () => changed = true;
+        monitor.DevicesChanged += handler;
+        for (int i = 0; i < 100 && !changed; i++) {
+            Thread.Sleep(50);
+            monitor.ProcessEvents();
+        }
+        monitor.DevicesChanged -= handler;
+        Assert.True(changed);
+    }
+
+    /// <summary>
+    /// "fd target" for each of this process's open event nodes.
+    /// </summary>
+    private static string[] OpenNodes() {
+        return new DirectoryInfo("/proc/self/fd").EnumerateFileSystemInfos()
+            .Select(fd => fd.Name + " " + fd.LinkTarget).Where(fd => fd.Contains(" /dev/input/")).ToArray();
     }
 
     [Fact]
@@ -107,5 +129,37 @@ public class StandInTests {
                 "upload rumble strong 0 weak 0", "play strong 0 weak 0 value 1",
             }, Log().Skip(before));
         }
+    }
+
+    [Fact]
+    public void PlugAndUnplugReachTheMonitorThreadAndKeepTheOtherInstances() {
+        using (InputDeviceMonitor monitor = new InputDeviceMonitor()) {
+            GamepadDevice pad = Find(monitor, 0x045e);
+            Pad("plug", Path.Combine(AppContext.BaseDirectory, "../../../../stubs/evdev/bluetooth.pad"));
+            try {
+                ProcessUntilDevicesChanged(monitor);
+                Assert.Equal(3, monitor.GetJoysticks().Count);
+                GamepadDevice bluetooth = Find(monitor, 0x054c);
+                Assert.True(bluetooth.IsVirtual);
+                Assert.Equal("a4:15:66:0c:3e:21", ((DeviceFilter)bluetooth).Info.Path);
+                Assert.Same(pad, Find(monitor, 0x045e));
+            } finally {
+                Pad("unplug", "bluetooth");
+            }
+            ProcessUntilDevicesChanged(monitor);
+            Assert.DoesNotContain(monitor.GetJoysticks(), joystick => joystick.VendorId == 0x054c);
+            Assert.Same(pad, Find(monitor, 0x045e));
+        }
+    }
+
+    [Fact]
+    public async Task DisposeEndsTheMonitorThreadAndReleasesEachNode() {
+        string[] before = OpenNodes();
+        InputDeviceMonitor monitor = new InputDeviceMonitor();
+        string[] opened = OpenNodes().Except(before).ToArray();
+        Assert.Equal(2, opened.Length);
+        // Dispose waits for the monitor thread to end before it returns.
+        await Task.Run(monitor.Dispose).WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Empty(OpenNodes().Intersect(opened));
     }
 }
