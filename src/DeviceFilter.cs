@@ -6,7 +6,7 @@ using Rewired.Utils.Classes.Data;
 internal abstract class DeviceFilter : IDisposable, InputDevice {
     
     // Fields
-    private const int FeatureBitCount = 50;
+    private const int FeatureBitCount = 127;
     
     private readonly DeviceIdentity info;
     
@@ -223,8 +223,8 @@ internal abstract class DeviceFilter : IDisposable, InputDevice {
         if (!this.HasHandle) {
             return false;
         }
-        // With 64 bits per long this gives 1 + 50 / 64 = 1 long and 64 bits, and an 8-byte buffer
-        // on a 64-bit runtime.
+        // With 64 bits per long this gives 1 + 127 / 64 = 2 longs and 128 bits, a 16-byte buffer
+        // that holds the force-feedback bits up to 127 on a 64-bit runtime.
         int longCount = 1 + (FeatureBitCount / HidBitUtil.BitsPerLong);
         int bitCount = longCount * HidBitUtil.BitsPerLong;
         NativeBuffer buffer = new NativeBuffer(longCount * (Rewired.Utils.SystemInfo.is64Bit ? 8 : 4));
