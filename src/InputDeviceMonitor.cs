@@ -201,8 +201,12 @@ class InputDeviceMonitor : IDisposable {
 				}
 				list2.Add((InputDevice)joystick);
 			}
-			// Entries not carried into list2 are dropped from the list here without being
-			// disposed.
+			// Entries not carried into list2 are disposed and dropped from the list here.
+			for (int j = 0; j < devices.Count; j++) {
+				if (!list2.Contains(devices[j])) {
+					devices[j].Dispose();
+				}
+			}
 			devices.Clear();
 			for (int j = 0; j < list2.Count; j++) {
 				devices.Add(list2[j]);
