@@ -334,6 +334,9 @@ class InputDeviceMonitor : IDisposable {
 			devices.Clear();
 		}
 		StopThread(true);
+		if (monitorHandle != IntPtr.Zero) {
+			NativeMethods.udev_monitor_unref(monitorHandle);
+		}
 		if (udevHandle != IntPtr.Zero) {
 			NativeMethods.udev_unref(udevHandle);
 		}

@@ -29,6 +29,7 @@ internal static class NativeMethods {
     [DllImport(Library)] public static extern IntPtr udev_unref(IntPtr udev);
 
     [DllImport(Library)] public static extern IntPtr udev_monitor_new_from_netlink(IntPtr udev, string name);
+    [DllImport(Library)] public static extern IntPtr udev_monitor_unref(IntPtr monitor);
     [DllImport(Library)] public static extern int udev_monitor_filter_add_match_subsystem_devtype(IntPtr monitor, string subsystem, string devtype);
     [DllImport(Library)] public static extern int udev_monitor_enable_receiving(IntPtr monitor);
     [DllImport(Library)] public static extern int udev_monitor_get_fd(IntPtr monitor);
