@@ -17,7 +17,7 @@ internal class ButtonInput : InputKeyBase {
 		SetButtonValue(initialValue, ReInput.realTime);
 	}
 
-	public void SetUpdateLoop2(UpdateLoopType updateLoop) {
+	public void SetUpdateLoop(UpdateLoopType updateLoop) {
 		this.buttons.SetUpdateLoop(updateLoop);
 	}
 

@@ -107,7 +107,7 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
         // Each button gets the current update loop before new states are written into it by
         // polling.
         for (int i = 0; i < this.buttonCount; i++) {
-            this.buttons[i].SetUpdateLoop2(c);
+            this.buttons[i].SetUpdateLoop(c);
         }
         // Vibration is sent after polling, and the flag is cleared so the same report is not
         // resent next frame unless it changes.

@@ -79,13 +79,13 @@ public class RuleTests {
     [Fact]
     public void PressedFlagLastsUntilEachLoopFinishesItsFrame() {
         ButtonInput button = new ButtonInput(288, 0);
-        button.SetUpdateLoop2(UpdateLoopType.Update);
+        button.SetUpdateLoop(UpdateLoopType.Update);
         button.SetButtonValue(1, ReInput.realTime);
         button.SetButtonValue(0, ReInput.realTime);
         Assert.True(button.IsPressed);
         button.ResetPressedFlag();
         Assert.False(button.IsPressed);
-        button.SetUpdateLoop2(UpdateLoopType.FixedUpdate);
+        button.SetUpdateLoop(UpdateLoopType.FixedUpdate);
         Assert.True(button.IsPressed);
         button.ResetPressedFlag();
         Assert.False(button.IsPressed);
