@@ -195,7 +195,7 @@ class InputDeviceMonitor : IDisposable {
 				var joystick = new JoystickDevice(udevDevice);
 				// Devices that fail to open or validate are disposed at once and never reach the
 				// list.
-				if (!joystick.IsReady2) {
+				if (!joystick.IsValid) {
 					joystick.Dispose();
 					continue;
 				}

@@ -4,7 +4,7 @@ using Rewired.HID;
 
 internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
     InputDevice, GamepadDevice {
-    public bool IsReady2 {
+    public bool IsValid {
         get {
             if (this.initialized && this.HasElements) {
                 return true;
@@ -73,7 +73,7 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
 
         this.outputReportStructSize = Marshal.SizeOf(typeof(HidNativeApi.VibrationReport));
         this.ReadCapabilities();
-        if (!this.IsReady2) {
+        if (!this.IsValid) {
             return;
         }
         if (this.axisCount > 0) {
@@ -379,7 +379,7 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
                         this.unboundButton = new UnboundButton();
                     }
                     // Only set when all three capability masks were read. Otherwise the element
-                    // arrays below end up empty and IsReady2 stays false.
+                    // arrays below end up empty and IsValid stays false.
                     this.initialized = true;
                 }
             }
