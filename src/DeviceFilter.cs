@@ -14,7 +14,7 @@ internal abstract class DeviceFilter : IDisposable, InputDevice {
     
     private DeviceFilter.ControllerRole role;
     
-    protected bool IsReady;
+    protected bool IsVibrationPending;
     
     private bool disposed;
     

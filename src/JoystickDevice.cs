@@ -112,9 +112,9 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
         // Vibration is sent after polling, and the flag is cleared so the same report is not
         // resent next frame unless it changes.
         this.PollDevice();
-        if (this.IsReady) {
+        if (this.IsVibrationPending) {
             this.SendVibration();
-            this.IsReady = false;
+            this.IsVibrationPending = false;
         }
     }
 
@@ -165,7 +165,7 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
         }
         // The report is only sent in Update, so several calls in one frame go out as a single
         // send.
-        this.IsReady = true;
+        this.IsVibrationPending = true;
     }
 
     /// <summary>
@@ -177,7 +177,7 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
         }
         this.vibrationReport.StrongMagnitude = (ushort)(Rewired.Utils.MathTools.Clamp01(d) * 65535);
         this.vibrationReport.WeakMagnitude = (ushort)(Rewired.Utils.MathTools.Clamp01(c) * 65535);
-        this.IsReady = true;
+        this.IsVibrationPending = true;
     }
 
     public override void StopVibration() {
