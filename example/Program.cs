@@ -24,7 +24,7 @@ internal static class Program {
             monitor.DevicesChanged += () => changed = true;
             PrintDevices(monitor);
             foreach (GamepadDevice joystick in monitor.GetJoysticks()) {
-                if (joystick.IsOpen && rumble > 0f) {
+                if (joystick.SupportsVibration && rumble > 0f) {
                     joystick.SetVibration(0, rumble, false);
                     Console.WriteLine("rumble " + rumble.ToString(CultureInfo.InvariantCulture) + " on " + joystick.Name);
                 }
@@ -68,7 +68,7 @@ internal static class Program {
             GamepadDevice joystick = joysticks[j];
             Console.WriteLine("  joystick " + j + ": " + joystick.Name + " | " + joystick.AxisCount + " axes, " +
                 joystick.ButtonCount + " buttons, " + joystick.HatCount + " hats | rumble: " +
-                (joystick.IsOpen ? "yes" : "no"));
+                (joystick.SupportsVibration ? "yes" : "no"));
         }
     }
 

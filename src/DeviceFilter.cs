@@ -97,15 +97,15 @@ internal abstract class DeviceFilter : IDisposable, InputDevice {
         }
     }
 
-    public bool IsOpen {
+    public bool SupportsVibration {
         get {
             return this.info.Settings.SupportsRumble;
         }
     }
 
-    public int ConnectionFlags {
+    public int VibrationMotorCount {
         get {
-            return !this.IsOpen ? 0 : 2;
+            return !this.SupportsVibration ? 0 : 2;
         }
     }
 
@@ -231,7 +231,8 @@ internal abstract class DeviceFilter : IDisposable, InputDevice {
         if (HidApi.Ioctl(this.HandleIndex, ((ulong)(HidNativeApi.GetEventBitsRequest(21, bitCount))), ((System.IntPtr)(buffer))) < 0) {
             return false;
         }
-        // These flags are written into the shared info.Settings object, which IsOpen also reads.
+        // These flags are written into the shared info.Settings object, which SupportsVibration
+        // also reads.
         settings.SupportsSine = HidBitUtil.TestBit(90, ((System.IntPtr)(buffer)));
         settings.SupportsConstant = HidBitUtil.TestBit(82, ((System.IntPtr)(buffer)));
         settings.SupportsSquare = HidBitUtil.TestBit(88, ((System.IntPtr)(buffer)));

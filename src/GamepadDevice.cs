@@ -9,10 +9,7 @@ internal interface GamepadDevice : InputDevice {
 
     int HatCount { get; }
 
-    /// <summary>
-    /// True when the device supports rumble.
-    /// </summary>
-    bool IsOpen { get; }
+    bool SupportsVibration { get; }
 
     void Update(Rewired.UpdateLoopType updateLoop);
 

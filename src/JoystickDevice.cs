@@ -94,9 +94,9 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
                 this.hatLookup.Add(this.hats[i].Code, this.hats[i]);
             }
         }
-        // Vibration buffers exist only for an open device. SetVibration and SetMotorLevels check
-        // IsOpen before touching the report.
-        if (this.IsOpen) {
+        // Vibration buffers exist only for a device that supports vibration. SetVibration and
+        // SetMotorLevels check SupportsVibration before touching the report.
+        if (this.SupportsVibration) {
             this.vibrationReport = new VibrationOutputReport();
             this.vibrationBuffer = new NativeBuffer(Marshal.SizeOf(
                 typeof(HidNativeApi.VibrationReport)));
@@ -133,7 +133,7 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
 
     /// <summary>
     /// c is the motor index: 0 sets the strong motor and 1 the weak one, and other values below
-    /// ConnectionFlags change nothing. When e is true, both motors are zeroed first, so only the
+    /// VibrationMotorCount change nothing. When e is true, both motors are zeroed first, so only the
     /// chosen motor keeps a level.
     /// </summary>
     public override void SetVibration(int c, float d, bool e) {
@@ -141,10 +141,10 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
         if (c < 0) {
             return;
         }
-        if (c >= this.ConnectionFlags) {
+        if (c >= this.VibrationMotorCount) {
             return;
         }
-        if (!this.IsOpen) {
+        if (!this.SupportsVibration) {
             return;
         }
         if (e) {
@@ -172,7 +172,7 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
     /// Note the argument order: c drives the weak motor and d the strong one.
     /// </summary>
     public void SetMotorLevels(float c, float d) {
-        if (!this.IsOpen) {
+        if (!this.SupportsVibration) {
             return;
         }
         this.vibrationReport.StrongMagnitude = (ushort)(Rewired.Utils.MathTools.Clamp01(d) * 65535);

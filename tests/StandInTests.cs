@@ -112,8 +112,8 @@ public class StandInTests {
     public void RumbleReachesThePadOnTheNextUpdate() {
         using (InputDeviceMonitor monitor = new InputDeviceMonitor()) {
             GamepadDevice pad = Find(monitor, 0x045e);
-            Assert.True(pad.IsOpen);
-            Assert.False(Find(monitor, 0x046d).IsOpen);
+            Assert.True(pad.SupportsVibration);
+            Assert.False(Find(monitor, 0x046d).SupportsVibration);
             int before = Log().Length;
             pad.SetVibration(0, 0.5f, false);
             Assert.Equal(before, Log().Length);
