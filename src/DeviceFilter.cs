@@ -179,11 +179,11 @@ internal abstract class DeviceFilter : IDisposable, InputDevice {
         }
         // A failed open leaves the handle negative, so HasHandle is false, while the previous role
         // value stays as it was.
-        this.handle = HidApi2.Open(this.info.ProductName, this.GetOpenMode(newRole), 0);
+        this.handle = HidApi.Open(this.info.ProductName, this.GetOpenMode(newRole), 0);
         if (this.handle < 0) {
             return false;
         }
-        HidApi2.SetFlags(this.handle, 4, 4000);
+        HidApi.SetFlags(this.handle, 4, 4000);
         this.role = newRole;
         return true;
     }
@@ -192,7 +192,7 @@ internal abstract class DeviceFilter : IDisposable, InputDevice {
         if (!this.HasHandle) {
             return true;
         }
-        if (HidApi2.Close(this.handle) < 0) {
+        if (HidApi.Close(this.handle) < 0) {
             return false;
         }
         this.handle = -1;

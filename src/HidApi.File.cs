@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 /// <summary>
 /// libc open, fcntl and close.
 /// </summary>
-internal static class HidApi2 {
+internal static partial class HidApi {
 
     [DllImport("libc", EntryPoint = "open")]
     public static extern int Open(string path, int flags, int mode);

@@ -5,7 +5,7 @@ using Rewired.Utils.Classes.Data;
 /// <summary>
 /// libc ioctl on an evdev node.
 /// </summary>
-internal static class HidApi {
+internal static partial class HidApi {
 
     [DllImport("libc", EntryPoint = "ioctl")]
     public static extern int Ioctl(int fd, ulong request, IntPtr argument);
