@@ -228,28 +228,28 @@ internal abstract class DeviceFilter : IDisposable, InputDevice {
         int longCount = 1 + (FeatureBitCount / HidBitUtil.BitsPerLong);
         int bitCount = longCount * HidBitUtil.BitsPerLong;
         NativeBuffer buffer = new NativeBuffer(longCount * (Rewired.Utils.SystemInfo.is64Bit ? 8 : 4));
-        if (HidApi.Ioctl(this.HandleIndex, ((ulong)(HidNativeApi.GetEventBitsRequest(21, bitCount))), ((System.IntPtr)(buffer))) < 0) {
+        if (HidApi.Ioctl(this.HandleIndex, HidNativeApi.GetEventBitsRequest(21, bitCount), buffer) < 0) {
             return false;
         }
         // These flags are written into the shared info.Settings object, which SupportsVibration
         // also reads.
-        settings.SupportsSine = HidBitUtil.TestBit(90, ((System.IntPtr)(buffer)));
-        settings.SupportsConstant = HidBitUtil.TestBit(82, ((System.IntPtr)(buffer)));
-        settings.SupportsSquare = HidBitUtil.TestBit(88, ((System.IntPtr)(buffer)));
-        settings.SupportsTriangle = HidBitUtil.TestBit(89, ((System.IntPtr)(buffer)));
-        settings.SupportsSawUp = HidBitUtil.TestBit(91, ((System.IntPtr)(buffer)));
-        settings.SupportsSawDown = HidBitUtil.TestBit(92, ((System.IntPtr)(buffer)));
-        settings.SupportsFriction = HidBitUtil.TestBit(84, ((System.IntPtr)(buffer)));
-        settings.SupportsDamper = HidBitUtil.TestBit(85, ((System.IntPtr)(buffer)));
-        settings.SupportsInertia = HidBitUtil.TestBit(86, ((System.IntPtr)(buffer)));
-        settings.SupportsRamp = HidBitUtil.TestBit(87, ((System.IntPtr)(buffer)));
-        settings.SupportsSpring = HidBitUtil.TestBit(83, ((System.IntPtr)(buffer)));
-        settings.SupportsCustom = HidBitUtil.TestBit(93, ((System.IntPtr)(buffer)));
-        settings.SupportsGain = HidBitUtil.TestBit(96, ((System.IntPtr)(buffer)));
-        settings.SupportsAutocenter = HidBitUtil.TestBit(97, ((System.IntPtr)(buffer)));
-        settings.SupportsRumble = HidBitUtil.TestBit(80, ((System.IntPtr)(buffer)));
-        HidApi.Ioctl(this.HandleIndex, ((ulong)(HidNativeApi.GetEffectCountRequest())), out effectCount);
-        settings.MaxEffects = ((int)(effectCount));
+        settings.SupportsSine = HidBitUtil.TestBit(90, (System.IntPtr)buffer);
+        settings.SupportsConstant = HidBitUtil.TestBit(82, (System.IntPtr)buffer);
+        settings.SupportsSquare = HidBitUtil.TestBit(88, (System.IntPtr)buffer);
+        settings.SupportsTriangle = HidBitUtil.TestBit(89, (System.IntPtr)buffer);
+        settings.SupportsSawUp = HidBitUtil.TestBit(91, (System.IntPtr)buffer);
+        settings.SupportsSawDown = HidBitUtil.TestBit(92, (System.IntPtr)buffer);
+        settings.SupportsFriction = HidBitUtil.TestBit(84, (System.IntPtr)buffer);
+        settings.SupportsDamper = HidBitUtil.TestBit(85, (System.IntPtr)buffer);
+        settings.SupportsInertia = HidBitUtil.TestBit(86, (System.IntPtr)buffer);
+        settings.SupportsRamp = HidBitUtil.TestBit(87, (System.IntPtr)buffer);
+        settings.SupportsSpring = HidBitUtil.TestBit(83, (System.IntPtr)buffer);
+        settings.SupportsCustom = HidBitUtil.TestBit(93, (System.IntPtr)buffer);
+        settings.SupportsGain = HidBitUtil.TestBit(96, (System.IntPtr)buffer);
+        settings.SupportsAutocenter = HidBitUtil.TestBit(97, (System.IntPtr)buffer);
+        settings.SupportsRumble = HidBitUtil.TestBit(80, (System.IntPtr)buffer);
+        HidApi.Ioctl(this.HandleIndex, HidNativeApi.GetEffectCountRequest(), out effectCount);
+        settings.MaxEffects = (int)effectCount;
         return true;
     }
 
