@@ -233,21 +233,21 @@ internal abstract class DeviceFilter : IDisposable, InputDevice {
         }
         // These flags are written into the shared info.Settings object, which SupportsVibration
         // also reads.
-        settings.SupportsSine = HidBitUtil.TestBit(90, (System.IntPtr)buffer);
-        settings.SupportsConstant = HidBitUtil.TestBit(82, (System.IntPtr)buffer);
-        settings.SupportsSquare = HidBitUtil.TestBit(88, (System.IntPtr)buffer);
-        settings.SupportsTriangle = HidBitUtil.TestBit(89, (System.IntPtr)buffer);
-        settings.SupportsSawUp = HidBitUtil.TestBit(91, (System.IntPtr)buffer);
-        settings.SupportsSawDown = HidBitUtil.TestBit(92, (System.IntPtr)buffer);
-        settings.SupportsFriction = HidBitUtil.TestBit(84, (System.IntPtr)buffer);
-        settings.SupportsDamper = HidBitUtil.TestBit(85, (System.IntPtr)buffer);
-        settings.SupportsInertia = HidBitUtil.TestBit(86, (System.IntPtr)buffer);
-        settings.SupportsRamp = HidBitUtil.TestBit(87, (System.IntPtr)buffer);
-        settings.SupportsSpring = HidBitUtil.TestBit(83, (System.IntPtr)buffer);
-        settings.SupportsCustom = HidBitUtil.TestBit(93, (System.IntPtr)buffer);
-        settings.SupportsGain = HidBitUtil.TestBit(96, (System.IntPtr)buffer);
-        settings.SupportsAutocenter = HidBitUtil.TestBit(97, (System.IntPtr)buffer);
-        settings.SupportsRumble = HidBitUtil.TestBit(80, (System.IntPtr)buffer);
+        settings.SupportsSine = HidBitUtil.IsBitSet(90, (System.IntPtr)buffer);
+        settings.SupportsConstant = HidBitUtil.IsBitSet(82, (System.IntPtr)buffer);
+        settings.SupportsSquare = HidBitUtil.IsBitSet(88, (System.IntPtr)buffer);
+        settings.SupportsTriangle = HidBitUtil.IsBitSet(89, (System.IntPtr)buffer);
+        settings.SupportsSawUp = HidBitUtil.IsBitSet(91, (System.IntPtr)buffer);
+        settings.SupportsSawDown = HidBitUtil.IsBitSet(92, (System.IntPtr)buffer);
+        settings.SupportsFriction = HidBitUtil.IsBitSet(84, (System.IntPtr)buffer);
+        settings.SupportsDamper = HidBitUtil.IsBitSet(85, (System.IntPtr)buffer);
+        settings.SupportsInertia = HidBitUtil.IsBitSet(86, (System.IntPtr)buffer);
+        settings.SupportsRamp = HidBitUtil.IsBitSet(87, (System.IntPtr)buffer);
+        settings.SupportsSpring = HidBitUtil.IsBitSet(83, (System.IntPtr)buffer);
+        settings.SupportsCustom = HidBitUtil.IsBitSet(93, (System.IntPtr)buffer);
+        settings.SupportsGain = HidBitUtil.IsBitSet(96, (System.IntPtr)buffer);
+        settings.SupportsAutocenter = HidBitUtil.IsBitSet(97, (System.IntPtr)buffer);
+        settings.SupportsRumble = HidBitUtil.IsBitSet(80, (System.IntPtr)buffer);
         HidApi.Ioctl(this.HandleIndex, HidNativeApi.GetEffectCountRequest(), out effectCount);
         settings.MaxEffects = (int)effectCount;
         return true;

@@ -20,8 +20,4 @@ internal static class HidBitUtil {
         long word = Marshal.ReadIntPtr(bits, bit / BitsPerLong * WordSize).ToInt64();
         return (word >> bit % BitsPerLong & 1) != 0;
     }
-
-    public static bool TestBit(int bit, System.IntPtr bits) {
-        return IsBitSet(bit, bits);
-    }
 }
