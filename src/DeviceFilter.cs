@@ -45,13 +45,13 @@ internal abstract class DeviceFilter : IDisposable, InputDevice {
 
     public string ManufacturerName {
         get {
-            return this.info.Serial;
+            return this.info.Manufacturer;
         }
     }
 
     public string ProductName {
         get {
-            return this.info.Revision;
+            return this.info.Product;
         }
     }
 
@@ -179,7 +179,7 @@ internal abstract class DeviceFilter : IDisposable, InputDevice {
         }
         // A failed open leaves the handle negative, so HasHandle is false, while the previous role
         // value stays as it was.
-        this.handle = HidApi.Open(this.info.ProductName, this.GetOpenMode(newRole), 0);
+        this.handle = HidApi.Open(this.info.DevNode, this.GetOpenMode(newRole), 0);
         if (this.handle < 0) {
             return false;
         }

@@ -1,44 +1,44 @@
 internal class DeviceIdentity
 {
-	public string DisplayName;
+	public string ParentDevNode;
 
 	public readonly DeviceIdentity.DeviceNames Names;
 
 	public readonly InputSettings Settings;
 
-	public string ProductName;
+	public string DevNode;
 
-	public string KeySuffix;
+	public string SysName;
 
-	public string Manufacturer;
+	public string Driver;
 
-	public string ModelName;
+	public string DevPath;
 
 	public string DeviceKey;
 
-	public string Category;
+	public string SysPath;
 
 	public string Description;
 
-	public bool IsHidden;
+	public bool IsInitialized;
 
 	public bool IsVirtual;
 
-	public string Tag;
+	public string BusType;
 
-	public string Path;
+	public string BluetoothAddress;
 
-	public string Notes;
+	public string Version;
 
 	public int VendorId;
 
 	public int ProductId;
 
+	public string Manufacturer;
+
+	public string Product;
+
 	public string Serial;
-
-	public string Revision;
-
-	public string Location;
 
 	public Rewired.PidVid HardwareIds;
 
@@ -61,9 +61,9 @@ internal class DeviceIdentity
 	}
 
 	/// <summary>
-	/// Two records match only if vendor, product, revision, virtual flag and key are all equal;
-	/// names, serial and path are ignored. String fields compare by value, and two nulls count as
-	/// equal.
+	/// Two records match only if vendor, product, product string, virtual flag and key are all
+	/// equal; names, manufacturer and address are ignored. String fields compare by value, and two
+	/// nulls count as equal.
 	/// </summary>
 	public bool IsSameDevice(DeviceIdentity other)
 	{
@@ -79,7 +79,7 @@ internal class DeviceIdentity
 		{
 			return false;
 		}
-		if (this.Revision != other.Revision)
+		if (this.Product != other.Product)
 		{
 			return false;
 		}

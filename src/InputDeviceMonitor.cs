@@ -113,7 +113,7 @@ class InputDeviceMonitor : IDisposable {
 					// A device with a bluetooth "link" ancestor is marked virtual; its bluetooth
 					// address is read below in place of USB strings.
 					udevDevice.IsVirtual = bluetooth != IntPtr.Zero;
-					udevDevice.DisplayName = (string)NativeMethods.udev_device_get_devnode(parent);
+					udevDevice.ParentDevNode = (string)NativeMethods.udev_device_get_devnode(parent);
 					udevDevice.Description = StringTools.SanitizeDeviceString((string)NativeMethods.udev_device_get_sysattr_value(parent, "name"));
 					try {
 						// Unparsable or missing hex ids are swallowed and leave the id at its
@@ -129,19 +129,19 @@ class InputDeviceMonitor : IDisposable {
 					// take part.
 					if (!IgnoredDevices.IsIgnored((ushort)udevDevice.VendorId, (ushort)udevDevice.ProductId)) {
 						list.Add(udevDevice);
-						udevDevice.Tag = (string)NativeMethods.udev_device_get_sysattr_value(parent, "id/bustype");
-						udevDevice.Notes = (string)NativeMethods.udev_device_get_sysattr_value(parent, "id/version");
+						udevDevice.BusType = (string)NativeMethods.udev_device_get_sysattr_value(parent, "id/bustype");
+						udevDevice.Version = (string)NativeMethods.udev_device_get_sysattr_value(parent, "id/version");
 						if (udevDevice.IsVirtual) {
-							udevDevice.Path = (string)NativeMethods.udev_device_get_sysattr_value(bluetooth, "address");
-							udevDevice.Revision = udevDevice.Description;
+							udevDevice.BluetoothAddress = (string)NativeMethods.udev_device_get_sysattr_value(bluetooth, "address");
+							udevDevice.Product = udevDevice.Description;
 						} else {
 							IntPtr usb = NativeMethods.udev_device_get_parent_with_subsystem_devtype(device, "usb", "usb_device");
 							if (usb != IntPtr.Zero) {
-								udevDevice.Serial = StringTools.SanitizeDeviceString((string)NativeMethods.udev_device_get_sysattr_value(usb, "manufacturer"));
-								udevDevice.Revision = StringTools.SanitizeDeviceString((string)NativeMethods.udev_device_get_sysattr_value(usb, "product"));
-								udevDevice.Location = StringTools.SanitizeDeviceString((string)NativeMethods.udev_device_get_sysattr_value(usb, "serial"));
+								udevDevice.Manufacturer = StringTools.SanitizeDeviceString((string)NativeMethods.udev_device_get_sysattr_value(usb, "manufacturer"));
+								udevDevice.Product = StringTools.SanitizeDeviceString((string)NativeMethods.udev_device_get_sysattr_value(usb, "product"));
+								udevDevice.Serial = StringTools.SanitizeDeviceString((string)NativeMethods.udev_device_get_sysattr_value(usb, "serial"));
 							} else {
-								udevDevice.Revision = udevDevice.Description;
+								udevDevice.Product = udevDevice.Description;
 							}
 						}
 						udevDevice.Names.Rel = (string)NativeMethods.udev_device_get_sysattr_value(parent, "capabilities/rel");
@@ -153,14 +153,14 @@ class InputDeviceMonitor : IDisposable {
 						udevDevice.Names.Ev = (string)NativeMethods.udev_device_get_sysattr_value(parent, "capabilities/ev");
 						udevDevice.Names.Ff = (string)NativeMethods.udev_device_get_sysattr_value(parent, "capabilities/ff");
 						udevDevice.Names.Key = (string)NativeMethods.udev_device_get_sysattr_value(parent, "capabilities/key");
-						udevDevice.ProductName = (string)NativeMethods.udev_device_get_devnode(device);
-						udevDevice.KeySuffix = (string)NativeMethods.udev_device_get_sysname(device);
-						udevDevice.Manufacturer = (string)NativeMethods.udev_device_get_driver(device);
-						udevDevice.ModelName = (string)NativeMethods.udev_device_get_devpath(device);
+						udevDevice.DevNode = (string)NativeMethods.udev_device_get_devnode(device);
+						udevDevice.SysName = (string)NativeMethods.udev_device_get_sysname(device);
+						udevDevice.Driver = (string)NativeMethods.udev_device_get_driver(device);
+						udevDevice.DevPath = (string)NativeMethods.udev_device_get_devpath(device);
 						udevDevice.DeviceKey = (string)NativeMethods.udev_device_get_devpath(device);
-						udevDevice.Category = (string)NativeMethods.udev_device_get_syspath(device);
+						udevDevice.SysPath = (string)NativeMethods.udev_device_get_syspath(device);
 						// True only when udev reports the device as initialized (returns 1).
-						udevDevice.IsHidden = NativeMethods.udev_device_get_is_initialized(device) == 1;
+						udevDevice.IsInitialized = NativeMethods.udev_device_get_is_initialized(device) == 1;
 						udevDevice.InitializeIds();
 					}
 				}

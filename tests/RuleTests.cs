@@ -114,9 +114,9 @@ public class RuleTests {
         DeviceIdentity identity = new DeviceIdentity();
         identity.VendorId = 0x045e;
         identity.ProductId = 0x028e;
-        identity.Revision = "Controller";
+        identity.Product = "Controller";
         identity.Description = name;
-        identity.Serial = name;
+        identity.Manufacturer = name;
         identity.DeviceKey = key;
         identity.InitializeIds();
         return identity;

@@ -141,7 +141,7 @@ public class StandInTests {
                 Assert.Equal(3, monitor.GetJoysticks().Count);
                 GamepadDevice bluetooth = Find(monitor, 0x054c);
                 Assert.True(bluetooth.IsVirtual);
-                Assert.Equal("a4:15:66:0c:3e:21", ((DeviceFilter)bluetooth).Info.Path);
+                Assert.Equal("a4:15:66:0c:3e:21", ((DeviceFilter)bluetooth).Info.BluetoothAddress);
                 Assert.Same(pad, Find(monitor, 0x045e));
             } finally {
                 Pad("unplug", "bluetooth");
