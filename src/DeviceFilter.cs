@@ -136,14 +136,14 @@ internal abstract class DeviceFilter : IDisposable, InputDevice {
     // Methods
     protected abstract void Initialize();
 
-    public abstract void Update(Rewired.UpdateLoopType p0);
+    public abstract void Update(Rewired.UpdateLoopType updateLoop);
 
     public abstract void UpdateFinished();
 
     public void RefreshIdentity(InputDevice device) {
     }
 
-    public abstract void SetVibration(int p0, float p1, bool p2);
+    public abstract void SetVibration(int motor, float level, bool stopOtherMotors);
 
     public abstract void StopVibration();
 

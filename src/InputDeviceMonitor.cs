@@ -298,12 +298,12 @@ class InputDeviceMonitor : IDisposable {
 			}
 		}
 	}
-	private void StopThread(bool d) {
+	private void StopThread(bool wait) {
 		if (monitorThread == null) {
 			return;
 		}
 		stopRequested = true;
-		if (d) {
+		if (wait) {
 			// Busy-waits until the monitor thread ends, so the udev handle is not released while
 			// the thread may still use it.
 			while (monitorThread.IsAlive) {
@@ -320,12 +320,12 @@ class InputDeviceMonitor : IDisposable {
 		ReleaseResources(false);
 	}
 
-	protected virtual void ReleaseResources(bool d) {
+	protected virtual void ReleaseResources(bool disposing) {
 		if (disposed) {
 			return;
 		}
 		// Managed devices are disposed only on an explicit Dispose; the finalizer path skips them.
-		if (d) {
+		if (disposing) {
 			for (int i = 0; i < devices.Count; i++) {
 				if (devices[i] != null) {
 					devices[i].Dispose();

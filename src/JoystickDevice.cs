@@ -103,11 +103,11 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
         }
     }
 
-    public override void Update(Rewired.UpdateLoopType c) {
+    public override void Update(Rewired.UpdateLoopType updateLoop) {
         // Each button gets the current update loop before new states are written into it by
         // polling.
         for (int i = 0; i < this.buttonCount; i++) {
-            this.buttons[i].SetUpdateLoop(c);
+            this.buttons[i].SetUpdateLoop(updateLoop);
         }
         // Vibration is sent after polling, and the flag is cleared so the same report is not
         // resent next frame unless it changes.
@@ -132,34 +132,34 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
     #region Vibration
 
     /// <summary>
-    /// c is the motor index: 0 sets the strong motor and 1 the weak one, and other values below
-    /// VibrationMotorCount change nothing. When e is true, both motors are zeroed first, so only the
-    /// chosen motor keeps a level.
+    /// motor is the motor index: 0 sets the strong motor and 1 the weak one, and other values below
+    /// VibrationMotorCount change nothing. When stopOtherMotors is true, both motors are zeroed
+    /// first, so only the chosen motor keeps a level.
     /// </summary>
-    public override void SetVibration(int c, float d, bool e) {
-        ushort f;
-        if (c < 0) {
+    public override void SetVibration(int motor, float level, bool stopOtherMotors) {
+        ushort magnitude;
+        if (motor < 0) {
             return;
         }
-        if (c >= this.VibrationMotorCount) {
+        if (motor >= this.VibrationMotorCount) {
             return;
         }
         if (!this.SupportsVibration) {
             return;
         }
-        if (e) {
+        if (stopOtherMotors) {
             this.vibrationReport.WeakMagnitude = 0;
             this.vibrationReport.StrongMagnitude = 0;
         }
         // The level is clamped to 0..1, then scaled and truncated. For example, 0.5 gives 32767
         // and 1.0 gives 65535.
-        f = (ushort)(Rewired.Utils.MathTools.Clamp01(d) * 65535);
-        switch (c) {
+        magnitude = (ushort)(Rewired.Utils.MathTools.Clamp01(level) * 65535);
+        switch (motor) {
         case 0:
-            this.vibrationReport.StrongMagnitude = f;
+            this.vibrationReport.StrongMagnitude = magnitude;
             break;
         case 1:
-            this.vibrationReport.WeakMagnitude = f;
+            this.vibrationReport.WeakMagnitude = magnitude;
             break;
         default: break;
         }
@@ -169,14 +169,14 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
     }
 
     /// <summary>
-    /// Note the argument order: c drives the weak motor and d the strong one.
+    /// Note the argument order: the weak motor's level comes before the strong one's.
     /// </summary>
-    public void SetMotorLevels(float c, float d) {
+    public void SetMotorLevels(float weakLevel, float strongLevel) {
         if (!this.SupportsVibration) {
             return;
         }
-        this.vibrationReport.StrongMagnitude = (ushort)(Rewired.Utils.MathTools.Clamp01(d) * 65535);
-        this.vibrationReport.WeakMagnitude = (ushort)(Rewired.Utils.MathTools.Clamp01(c) * 65535);
+        this.vibrationReport.StrongMagnitude = (ushort)(Rewired.Utils.MathTools.Clamp01(strongLevel) * 65535);
+        this.vibrationReport.WeakMagnitude = (ushort)(Rewired.Utils.MathTools.Clamp01(weakLevel) * 65535);
         this.IsVibrationPending = true;
     }
 
@@ -194,11 +194,11 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
         this.PlayEffect(this.vibrationReport);
     }
 
-    private void UploadEffect(ReportBuffer c) {
-        if (c == null) {
+    private void UploadEffect(ReportBuffer report) {
+        if (report == null) {
             return;
         }
-        HidApi.Ioctl(this.HandleIndex, HidNativeApi.GetUploadEffectRequest(), c);
+        HidApi.Ioctl(this.HandleIndex, HidNativeApi.GetUploadEffectRequest(), report);
     }
 
     private void PlayEffect(ReportBuffer report) {
@@ -272,33 +272,33 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
 
     #region ControllerTemplates
 
-    public void SetJoystickId(int c) {
-        this.joystickId = c;
+    public void SetJoystickId(int id) {
+        this.joystickId = id;
     }
 
     #endregion ControllerTemplates
 
     #region Elements
 
-    public float GetAxisValue(int c) {
-        if (c < 0 || c >= this.axisCount) return 0;
-        return this.axes[c].CalibratedValue;
+    public float GetAxisValue(int index) {
+        if (index < 0 || index >= this.axisCount) return 0;
+        return this.axes[index].CalibratedValue;
     }
 
-    public int GetAxisRawValue(int c) {
-        if (c < 0 || c >= this.axisCount) return 0;
-        return this.axes[c].RawValue;
+    public int GetAxisRawValue(int index) {
+        if (index < 0 || index >= this.axisCount) return 0;
+        return this.axes[index].RawValue;
     }
 
-    public bool GetButtonValue(int c) {
-        if (c < 0 || c >= this.buttonCount) return false;
-        return this.buttons[c].IsPressed;
+    public bool GetButtonValue(int index) {
+        if (index < 0 || index >= this.buttonCount) return false;
+        return this.buttons[index].IsPressed;
     }
 
-    public int GetHatValue(int c) {
+    public int GetHatValue(int index) {
         // An out-of-range hat index returns -1, whereas axes return 0 and buttons return false.
-        if (c < 0 || c >= this.hatCount) return -1;
-        return this.hats[c].Angle;
+        if (index < 0 || index >= this.hatCount) return -1;
+        return this.hats[index].Angle;
     }
 
 	#endregion Elements
@@ -448,15 +448,15 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
     /// The handle is refreshed even when the request fails. The result is true only for a
     /// non-negative return.
     /// </summary>
-    private bool ReadAbsInfo(int c, HidDeviceHandle d) {
-        int result = HidApi.Ioctl(this.HandleIndex, HidNativeApi.GetAbsInfoRequest(c), d);
-        d.Refresh();
+    private bool ReadAbsInfo(int code, HidDeviceHandle absInfo) {
+        int result = HidApi.Ioctl(this.HandleIndex, HidNativeApi.GetAbsInfoRequest(code), absInfo);
+        absInfo.Refresh();
         return result >= 0;
     }
 
-    private bool ReadKeyState(Rewired.Utils.Classes.Data.NativeBuffer a) {
+    private bool ReadKeyState(Rewired.Utils.Classes.Data.NativeBuffer state) {
         
-        int result = HidApi.Ioctl(this.HandleIndex, HidNativeApi.GetKeyStateRequest(a.Length), a);
+        int result = HidApi.Ioctl(this.HandleIndex, HidNativeApi.GetKeyStateRequest(state.Length), state);
         if (result >= 0) {
             return true;
         }
@@ -464,27 +464,27 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
     }
 
     /// <summary>
-    /// Bit c sits in byte c / 8 at bit c % 8. For example, code 300 is byte 37, bit 4.
+    /// A code sits in byte code / 8 at bit code % 8. For example, code 300 is byte 37, bit 4.
     /// </summary>
-    private int GetKeyState(int c, Rewired.Utils.Classes.Data.NativeBuffer d) {
-        int byteIndex = c / 8;
-        int j = c % 8;
-        if ((d[byteIndex] & 1 << j) > 0) {
+    private int GetKeyState(int code, Rewired.Utils.Classes.Data.NativeBuffer state) {
+        int byteIndex = code / 8;
+        int bit = code % 8;
+        if ((state[byteIndex] & 1 << bit) > 0) {
             return 1;
         }
         return 0;
     }
 
-    private CalibratedAxis CreateAxis(int c) {
+    private CalibratedAxis CreateAxis(int code) {
         // For listed special devices, relative axes 0 to 15 use the device's range, centre and
         // event timeout. All others get a simple axis.
-        if (SpecialDevices.RequiresRelativeToAbsoluteAxisConversion((ushort)this.VendorId, (ushort)this.ProductId, (string)null) && c >= 0 && c <= 15) {
+        if (SpecialDevices.RequiresRelativeToAbsoluteAxisConversion((ushort)this.VendorId, (ushort)this.ProductId, (string)null) && code >= 0 && code <= 15) {
             float timeout = SpecialDevices.GetRelativeToAbsoluteAxisEventTimeout((ushort)this.VendorId, (ushort)this.ProductId, null);
             int min, max, center;
             SpecialDevices.GetRelativeAxisRanges((ushort)this.VendorId, (ushort)this.ProductId, out min, out max, out center);
-            return CalibratedAxis.CreateWithTiming(c, new HoldTiming(min, max, center, timeout));
+            return CalibratedAxis.CreateWithTiming(code, new HoldTiming(min, max, center, timeout));
         }
-        return CalibratedAxis.CreateSimple(c);
+        return CalibratedAxis.CreateSimple(code);
     }
 
     #endregion OtherHardwareInformation
@@ -493,25 +493,25 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
         this.Dispose(false);
     }
 
-    protected override void Dispose(bool c) {
+    protected override void Dispose(bool disposing) {
         // The guard lets the finalizer and an explicit Dispose both call in while the base dispose
         // runs only once.
         if (this.disposed) {
             return;
         }
-        base.Dispose(c);
+        base.Dispose(disposing);
         this.disposed = true;
     }
 
     /// <summary>
     /// Both strings stay null when the hat index is out of range.
     /// </summary>
-    public void GetHatDebugData(int c, out string d, out string e) { d = null; e = null;
-        if (c < 0 || c >= this.hatCount) return;
-        this.hats[c].GetDebugStrings(out d, out e);
+    public void GetHatDebugData(int index, out string xInfo, out string yInfo) { xInfo = null; yInfo = null;
+        if (index < 0 || index >= this.hatCount) return;
+        this.hats[index].GetDebugStrings(out xInfo, out yInfo);
     }
-    public static bool IsSupportedDevice(ushort c, ushort d) {
-        return SpecialDevices.IsSupportedSpecialDevice(c, d, (string)null);
+    public static bool IsSupportedDevice(ushort vendorId, ushort productId) {
+        return SpecialDevices.IsSupportedSpecialDevice(vendorId, productId, (string)null);
     }
 
 	#region Private Fields
