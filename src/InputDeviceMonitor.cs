@@ -188,7 +188,7 @@ class InputDeviceMonitor : IDisposable {
 				// state survives a re-enumeration.
 				var existing = GetMatchingDevice(devices, udevDevice);
 				if (existing != null) {
-					list2.Add((InputDevice)existing);
+					list2.Add(existing);
 					continue;
 				}
 
@@ -199,7 +199,7 @@ class InputDeviceMonitor : IDisposable {
 					joystick.Dispose();
 					continue;
 				}
-				list2.Add((InputDevice)joystick);
+				list2.Add(joystick);
 			}
 			// Entries not carried into list2 are disposed and dropped from the list here.
 			for (int j = 0; j < devices.Count; j++) {
@@ -226,7 +226,7 @@ class InputDeviceMonitor : IDisposable {
 			return null;
 		}
 		for (int i = 0; i < devices.Count; i++) {
-			DeviceFilter filter = (object)devices[i] as DeviceFilter;
+			DeviceFilter filter = devices[i] as DeviceFilter;
 			if (filter != null && filter.Matches(device)) {
 				return filter;
 			}

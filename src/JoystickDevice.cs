@@ -455,12 +455,7 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
     }
 
     private bool ReadKeyState(Rewired.Utils.Classes.Data.NativeBuffer state) {
-        
-        int result = HidApi.Ioctl(this.HandleIndex, HidNativeApi.GetKeyStateRequest(state.Length), state);
-        if (result >= 0) {
-            return true;
-        }
-        return false;
+        return HidApi.Ioctl(this.HandleIndex, HidNativeApi.GetKeyStateRequest(state.Length), state) >= 0;
     }
 
     /// <summary>
@@ -478,7 +473,7 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
     private CalibratedAxis CreateAxis(int code) {
         // For listed special devices, relative axes 0 to 15 use the device's range, centre and
         // event timeout. All others get a simple axis.
-        if (SpecialDevices.RequiresRelativeToAbsoluteAxisConversion((ushort)this.VendorId, (ushort)this.ProductId, (string)null) && code >= 0 && code <= 15) {
+        if (SpecialDevices.RequiresRelativeToAbsoluteAxisConversion((ushort)this.VendorId, (ushort)this.ProductId, null) && code >= 0 && code <= 15) {
             float timeout = SpecialDevices.GetRelativeToAbsoluteAxisEventTimeout((ushort)this.VendorId, (ushort)this.ProductId, null);
             int min, max, center;
             SpecialDevices.GetRelativeAxisRanges((ushort)this.VendorId, (ushort)this.ProductId, out min, out max, out center);
@@ -511,7 +506,7 @@ internal partial class JoystickDevice : DeviceFilter, System.IDisposable,
         this.hats[index].GetDebugStrings(out xInfo, out yInfo);
     }
     public static bool IsSupportedDevice(ushort vendorId, ushort productId) {
-        return SpecialDevices.IsSupportedSpecialDevice(vendorId, productId, (string)null);
+        return SpecialDevices.IsSupportedSpecialDevice(vendorId, productId, null);
     }
 
 	#region Private Fields
