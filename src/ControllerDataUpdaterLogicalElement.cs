@@ -8,21 +8,21 @@ internal class UnboundButton : InputKeyBase {
 
 internal class ButtonInput : InputKeyBase {
 
-	ButtonLoopSet buttons;
+	ButtonLoopSet loopStates;
 
-	public bool IsPressed { get { return buttons.Current.effectiveValue[0]; }}
+	public bool IsPressed { get { return loopStates.Current.effectiveValue[0]; }}
 
 	public ButtonInput(int keyCode, int initialValue) : base(keyCode) {
-		this.buttons = new ButtonLoopSet(ReInput.configVars.updateLoop, 1);
+		this.loopStates = new ButtonLoopSet(ReInput.configVars.updateLoop, 1);
 		SetButtonValue(initialValue, ReInput.realTime);
 	}
 
 	public void SetUpdateLoop(UpdateLoopType updateLoop) {
-		this.buttons.SetUpdateLoop(updateLoop);
+		this.loopStates.SetUpdateLoop(updateLoop);
 	}
 
 	public void ResetPressedFlag() {
-		buttons.Current.ClearWasTrueThisFrame();
+		loopStates.Current.ClearWasTrueThisFrame();
 	}
 
 	public void SetButtonValue(int value, double time) {
@@ -31,7 +31,7 @@ internal class ButtonInput : InputKeyBase {
 		if(!wasUpdated) {
 			if(value > 0) wasUpdated = true;
 		}
-        buttons.SetValue(0, value > 0, time);
+        loopStates.SetValue(0, value > 0, time);
 	}
 
 }
@@ -47,8 +47,8 @@ internal class StickInput : InputKeyBase {
 	AxisInfo absInfoX;
 	AxisInfo absInfoY;
 
-	double endTimeX;
-	bool doingStartYTest;
+	double startupEndTime;
+	bool inStartupWindow;
 
 	public int X { get { return rawValue; } }
 	public int Y { get { return y; } }
@@ -79,15 +79,15 @@ internal class StickInput : InputKeyBase {
 		// Runs before the startup window is armed, so both axes start at zero.
 		SetAxisValue(0, 0, time);
 		SetAxisValue(0, 1, time);
-		endTimeX = ReInput.time.unscaledTime + 1.0;
-		doingStartYTest = true;
+		startupEndTime = ReInput.time.unscaledTime + 1.0;
+		inStartupWindow = true;
 	}
 
 	public void SetAxisValue(int value, int axis, double time) {
 		// Drops values on both axes for one second of unscaled time after construction.
-		if (doingStartYTest) {
-			if (ReInput.time.unscaledTime > endTimeX) {
-				doingStartYTest = false;
+		if (inStartupWindow) {
+			if (ReInput.time.unscaledTime > startupEndTime) {
+				inStartupWindow = false;
 			} else {
 				return;
 			}

@@ -52,12 +52,12 @@ class InputDeviceMonitor : IDisposable {
 		}
 		// The event contents are not inspected; any number of queued events, one or many, triggers
 		// a single full re-enumeration.
-		bool flag = false;
+		bool received = false;
 		while (processingEvents.Count > 0) {
 			processingEvents.Dequeue();
-			flag = true;
+			received = true;
 		}
-		if (flag) {
+		if (received) {
 			PerformEnumeration();
 		}
 	}
@@ -176,7 +176,7 @@ class InputDeviceMonitor : IDisposable {
 		UpdateDevices(list);
 	}
 	private void UpdateDevices(List<DeviceIdentity> list) {
-		List<InputDevice> list2 = new List<InputDevice>();
+		List<InputDevice> kept = new List<InputDevice>();
 		lock (devices) {
 			for (int i = 0; i < list.Count; i++) {
 				DeviceIdentity udevDevice = list[i];
@@ -188,7 +188,7 @@ class InputDeviceMonitor : IDisposable {
 				// state survives a re-enumeration.
 				var existing = GetMatchingDevice(devices, udevDevice);
 				if (existing != null) {
-					list2.Add(existing);
+					kept.Add(existing);
 					continue;
 				}
 
@@ -199,17 +199,17 @@ class InputDeviceMonitor : IDisposable {
 					joystick.Dispose();
 					continue;
 				}
-				list2.Add(joystick);
+				kept.Add(joystick);
 			}
-			// Entries not carried into list2 are disposed and dropped from the list here.
+			// Entries that were not kept are disposed and dropped from the list here.
 			for (int j = 0; j < devices.Count; j++) {
-				if (!list2.Contains(devices[j])) {
+				if (!kept.Contains(devices[j])) {
 					devices[j].Dispose();
 				}
 			}
 			devices.Clear();
-			for (int j = 0; j < list2.Count; j++) {
-				devices.Add(list2[j]);
+			for (int j = 0; j < kept.Count; j++) {
+				devices.Add(kept[j]);
 			}
 		}
 	}
@@ -278,7 +278,7 @@ class InputDeviceMonitor : IDisposable {
 		}
 	}
 	private void ThreadRoutine(int fd, IntPtr monitor) {
-		IntPtr intPtr = IntPtr.Zero;
+		IntPtr device = IntPtr.Zero;
 		lock (pendingEvents) {
 			Posix.FdZero(readFdSet);
 			Posix.FdSet(fd, readFdSet);
@@ -286,15 +286,15 @@ class InputDeviceMonitor : IDisposable {
 			// buffer it returns instead of blocking, so the lock on pendingEvents is released and
 			// ProcessEvents can drain the queue.
 			while (Posix.Select(fd + 1, (IntPtr)readFdSet, IntPtr.Zero, IntPtr.Zero, (IntPtr)selectTimeout) >= 0 && Posix.FdIsSet(fd, readFdSet)) {
-				intPtr = NativeMethods.udev_monitor_receive_device(monitor);
-				if (intPtr == IntPtr.Zero) {
+				device = NativeMethods.udev_monitor_receive_device(monitor);
+				if (device == IntPtr.Zero) {
 					break;
 				}
-				DeviceEvent item = new DeviceEvent((string)NativeMethods.udev_device_get_devpath(intPtr), (string)NativeMethods.udev_device_get_devtype(intPtr), (string)NativeMethods.udev_device_get_syspath(intPtr), (string)NativeMethods.udev_device_get_action(intPtr));
+				DeviceEvent item = new DeviceEvent((string)NativeMethods.udev_device_get_devpath(device), (string)NativeMethods.udev_device_get_devtype(device), (string)NativeMethods.udev_device_get_syspath(device), (string)NativeMethods.udev_device_get_action(device));
 				pendingEvents.Enqueue(item);
 				// Each received device is unreferenced right after its strings are copied into the
 				// DeviceEvent, so no native handle outlives the loop iteration.
-				NativeMethods.udev_device_unref(intPtr);
+				NativeMethods.udev_device_unref(device);
 			}
 		}
 	}

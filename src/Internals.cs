@@ -66,12 +66,12 @@ internal class CalibratedAxis : InputKeyBase
 			{
 				return (float)this.rawValue;
 			}
-			int num = this.holdTiming != null ? this.holdTiming.pqBBlNeSvPCjZODqYEavSvmABNjG : 0;
+			int center = this.holdTiming != null ? this.holdTiming.pqBBlNeSvPCjZODqYEavSvmABNjG : 0;
 			// With a positive timeout and no update inside it, the held reading is reset to the
 			// fallback value stored in rawValue, so later reads see it too.
 			if (this.holdTiming != null && this.holdTiming.CHXcbGbFEXeJHeoFMbAIqfEDcwA > 0f && Rewired.ReInput.realTime > this.lastUpdateTime + this.holdTiming.CHXcbGbFEXeJHeoFMbAIqfEDcwA)
 			{
-				this.rawValue = num;
+				this.rawValue = center;
 			}
 			if (this.holdTiming != null)
 			{
@@ -81,10 +81,10 @@ internal class CalibratedAxis : InputKeyBase
 		}
 	}
 
-	private CalibratedAxis(int keyCode, HoldTiming relInfo = null) : base(keyCode)
+	private CalibratedAxis(int keyCode, HoldTiming timing = null) : base(keyCode)
 	{
 		this.Calibration = AxisInfo.CreateUnset();
-		this.holdTiming = relInfo;
+		this.holdTiming = timing;
 		this.UpdateState(0, Rewired.ReInput.realTime);
 	}
 
